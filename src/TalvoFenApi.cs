@@ -101,7 +101,7 @@ internal sealed class TalvoFenApi(Uri origin) : ISyncApi, IDisposable
         // the same limit to the read.
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(client.Timeout);
-        await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+        using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
         using var output = new MemoryStream();
         var buffer = new byte[32 * 1024];
         int count;
