@@ -293,9 +293,9 @@ internal sealed class SyncWindow : Form
                 tray.ShowBalloonTip(4000, "Obra Zip", message, color == Error ? ToolTipIcon.Error : ToolTipIcon.Warning);
             lastStatus = message;
         }
-        // NotifyIcon.Text is limited in length, so the message is cut to 115 chars plus the prefix
-        // and an ellipsis.
-        tray.Text = message.Length > 116 ? "Obra Zip · " + message[..115] + "…" : "Obra Zip · " + message;
+        // NotifyIcon.Text is limited to 63 chars on .NET Framework, so the message is cut to 51 chars
+        // plus the prefix and an ellipsis.
+        tray.Text = message.Length > 52 ? "Obra Zip · " + message[..51] + "…" : "Obra Zip · " + message;
     }
 
     private void ShowError(string message)
