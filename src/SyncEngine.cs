@@ -108,12 +108,12 @@ internal sealed class SyncEngine(ISyncApi api, string accountFolder, string stat
                 // unchanged, and the tombstone's after a delete there.
                 try { Record(synced, path, await api.UploadAsync(project.Id, path, file?.Revision ?? 0, content, ct)); uploaded++; }
                 catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Conflict)
-                { await ResolveConflictAsync(project, root, local, synced, path, live, ct); }
+                { await ResolveConflictAsync(project, local, synced, path, live, ct); }
             }
         }
         else
         {
-            await ResolveConflictAsync(project, root, content is null ? null : local, synced, path, live, ct);
+            await ResolveConflictAsync(project, local, synced, path, live, ct);
         }
     }
 
@@ -121,9 +121,9 @@ internal sealed class SyncEngine(ISyncApi api, string accountFolder, string stat
     /// Both sides changed: the local version, if any, moves to Conflitos under a time-stamped name
     /// and the platform's version takes its place, so nothing the user wrote is lost.
     /// </summary>
-    private async Task ResolveConflictAsync(SyncProject project, string root, string? local, Dictionary<string, Synced> synced, string path, SyncFile? live, CancellationToken ct)
+    private async Task ResolveConflictAsync(SyncProject project, string local, Dictionary<string, Synced> synced, string path, SyncFile? live, CancellationToken ct)
     {
-        if (local is not null)
+        if (File.Exists(local))
         {
             string name = Path.GetFileNameWithoutExtension(local) + DateTime.Now.ToString(" (yyyy-MM-dd HH-mm-ss)") + Path.GetExtension(local);
             string parked = Path.Combine(Path.GetDirectoryName(LocalPath(Path.Combine("Conflitos", project.Name), path))!, name);
@@ -131,7 +131,7 @@ internal sealed class SyncEngine(ISyncApi api, string accountFolder, string stat
             File.Move(local, Path.Combine(accountFolder, parked));
             issues.Add($"{project.Name}/{path}: alterado aqui e na plataforma; sua versão local foi guardada em {parked}.");
         }
-        if (live is not null) await DownloadAsync(project, LocalPath(root, path), synced, path, live, ct);
+        if (live is not null) await DownloadAsync(project, local, synced, path, live, ct);
         else synced.Remove(path);
     }
 
