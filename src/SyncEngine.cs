@@ -127,8 +127,9 @@ internal sealed class SyncEngine(ISyncApi api, string accountFolder, string stat
         {
             string name = Path.GetFileNameWithoutExtension(local) + DateTime.Now.ToString(" (yyyy-MM-dd HH-mm-ss)") + Path.GetExtension(local);
             string parked = Path.Combine(Path.GetDirectoryName(LocalPath(Path.Combine("Conflitos", project.Name), path))!, name);
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(accountFolder, parked))!);
-            File.Move(local, Path.Combine(accountFolder, parked));
+            string target = Path.Combine(accountFolder, parked);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Move(local, target);
             issues.Add($"{project.Name}/{path}: alterado aqui e na plataforma; sua versão local foi guardada em {parked}.");
         }
         if (live is not null) await DownloadAsync(project, local, synced, path, live, ct);
