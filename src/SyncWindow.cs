@@ -203,6 +203,9 @@ internal sealed class SyncWindow : Form
             // it.
             if (!settingsSaved) issues.Items.Add("O endereço e o e-mail não puderam ser salvos para o próximo acesso.");
         }
+        // A throw before the schedule starts leaves the window signed out, so the lock, client and
+        // engine taken so far are released; otherwise every retry finds the account open.
+        catch when (scheduledSync is null) { Disconnect(); throw; }
         finally { pending.Dispose(); }
     }
 
