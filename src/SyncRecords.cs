@@ -1,15 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Threading.Channels;
-using System.Windows.Forms;
-
 namespace TalvoFen.Windows;
 
 /// <summary>

@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.Net;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
