@@ -4,7 +4,7 @@ using System.Threading.Channels;
 namespace TalvoFen.Windows;
 
 /// <summary>
-/// Timing of the local mirror's sync (12.g). A watcher change that has been quiet for the
+/// Timing of the local mirror's sync. A watcher change that has been quiet for the
 /// debounce period triggers a sync right away. The polling heartbeat bounds the worst case.
 /// </summary>
 internal static class SyncSchedule
@@ -40,7 +40,7 @@ internal static class SyncSchedule
     }
 
     /// <summary>
-    /// The sync of 12.g. Local-only changes (FSW) reach the server without waiting for the
+    /// Watcher-driven dispatch. Local-only changes (FSW) reach the server without waiting for the
     /// heartbeat. While one sync runs, new changes accumulate on the channel and the loop emits
     /// a single pass after it, so a busy folder never turns into back-to-back processing.
     /// Long-running.
