@@ -385,7 +385,7 @@ internal sealed class SyncWindow : Form
 
     private sealed record UserSettings(string Server, string Email)
     {
-        public static UserSettings Default { get; } = new("http://127.0.0.1:8797/", "");
+        public static UserSettings Default { get; } = new(TalvoFenApi.LocalPreviewOrigin, "");
     }
 
     private sealed class PendingConnection(TalvoFenApi client) : IDisposable
