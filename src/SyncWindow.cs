@@ -355,9 +355,9 @@ internal sealed class SyncWindow : Form
 
     private void UpdateAccess(IReadOnlyList<SyncProject> projects) => accessLabel.Text = projects.Count == 0
         ? "Sua conta não tem acesso a pastas compartilhadas."
-        : string.Join("\n", projects.Select(project => project?.Role == "editor" && project.WriteFolders is { Count: > 0 }
+        : string.Join("\n", projects.Select(project => project.Role == "editor" && project.WriteFolders is { Count: > 0 }
             ? project.Name + " · Envio em " + string.Join(", ", project.WriteFolders) + ". Demais pastas para consulta."
-            : project!.Name + " · Consulta em todas as disciplinas."));
+            : project.Name + " · Consulta em todas as disciplinas."));
 
     private static UserSettings LoadSettings()
     {
